@@ -79,8 +79,8 @@ namespace ClockInByArea
             private Switch selectedText;
 
             /// <summary>
-            /// The same name is removed if present, otherwise added, so each toggle flips its
-            /// membership. This relies on the switch state matching the list.
+            /// The name is added when the switch turns on and removed when it turns off. Binding a
+            /// selected row turns its switch on too, which leaves the selection as it is.
             /// </summary>
             public void cbAreas_SelectionChanged(object sender, EventArgs e)
             {
@@ -90,13 +90,13 @@ namespace ClockInByArea
                 {
                     if (MainPage.mp.selectedWorkGroups[i] == areaText.Text)
                     {
-                        MainPage.mp.selectedWorkGroups.RemoveAt(i);
+                        if (!states) MainPage.mp.selectedWorkGroups.RemoveAt(i);
                         foo = false;
                         break;
                     }
                 }
 
-                if (foo)
+                if (foo && states)
                 {
                     MainPage.mp.selectedWorkGroups.Add(areaText.Text);
                 }
@@ -122,8 +122,8 @@ namespace ClockInByArea
                 this.selectedText = new Switch();
                 this.selectedText.Toggled +=
                     new EventHandler<ToggledEventArgs>(this.cbAreas_SelectionChanged);
-                // The binding sets IsToggled from Selected when the cell is bound. If that changes
-                // the value, Toggled fires and flips this group's membership.
+                // The binding sets IsToggled from Selected when the cell is bound, which raises
+                // Toggled for a selected group.
                 this.selectedText.SetBinding(Switch.IsToggledProperty, "Selected");
 
                 var grid = new Grid();
@@ -131,9 +131,9 @@ namespace ClockInByArea
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
 
-                // Row, Column
-                grid.Children.Add(this.selectedText, 1, 0);
+                // Row, Column; the label comes first, so it is bound before the switch.
                 grid.Children.Add(this.areaText, 0, 0);
+                grid.Children.Add(this.selectedText, 1, 0);
                 this.View = grid;
 
             }
