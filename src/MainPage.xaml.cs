@@ -110,8 +110,11 @@ namespace ClockInByArea {
         }
         public bool HandleReturn1006(string szIn)
         {
-            if (szIn != null)
+            if (!string.IsNullOrEmpty(szIn))
             {
+                cbEmployees.Items.Clear();
+                cbEmployees.Items.Add("<Select Employee>");
+                cbEmployees.SelectedIndex = 0;
                 szEmployeeDetails = mp.getReturnedRows(szIn);
                 foreach (string[] row in szEmployeeDetails)
                 {
