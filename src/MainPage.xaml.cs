@@ -227,8 +227,7 @@ namespace ClockInByArea {
                 byte[] clearBuffer = new byte[nLen2];
                 for (i = 0; i < Data.Length; i++)
                 {
-                    uint keycode = Data[i];
-                    clearBuffer[i] = (byte)keycode;
+                    clearBuffer[i] = (byte)Data[i];
                 }
                 for (i = Data.Length; i < nLen2; i++)
                 {
@@ -239,7 +238,7 @@ namespace ClockInByArea {
                 var ivBufferLocal = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", System.Text.Encoding.UTF8);
                 foreach (int element in encryptDataBuffer(derivedKeyBufferLocal, clearBuffer, algNameString, derivedKeyBufferLocal.Length, ivBufferLocal))
                 {
-                    pvwstrResult += (string)element.ToString("X2");
+                    pvwstrResult += element.ToString("X2");
                 }
             }
             catch (System.Exception)
