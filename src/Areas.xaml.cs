@@ -29,13 +29,13 @@ namespace ClockInByArea
         /// </summary>
         public bool HandleReturn(string szIn)
         {
-            List<AreaDisplay> foo = new List<AreaDisplay>();
+            List<AreaDisplay> items = new List<AreaDisplay>();
             foreach (string[] row in MainPage.mp.getReturnedRows(szIn))
             {
-                foo.Add(new AreaDisplay { Name = row[0], Selected = MainPage.mp.selectedAreas.Contains(row[0]) });
+                items.Add(new AreaDisplay { Name = row[0], Selected = MainPage.mp.selectedAreas.Contains(row[0]) });
             }
 
-            this.cbAreas.ItemsSource = foo;
+            this.cbAreas.ItemsSource = items;
             this.cbAreas.ItemTemplate = new DataTemplate(typeof(CustomCell));
 
             return true;

@@ -10,7 +10,7 @@ namespace ClockInByArea
     public partial class WorkGroups : ContentPage
     {
         string[][] szAreaRows;
-        static WorkGroups ar;
+        static WorkGroups wg;
 
         public WorkGroups()
         {
@@ -19,7 +19,7 @@ namespace ClockInByArea
             NavigationPage.SetHasNavigationBar(this, false);
             NavigationPage.SetHasBackButton(this, false);
 
-            ar = this; // Static ptr to this object, use for events
+            wg = this; // Static ptr to this object, use for events
 
             // Loads the groups from the server; HandleReturn fills the list once the rows come
             // back.
@@ -40,7 +40,7 @@ namespace ClockInByArea
             {
                 szAreaRows = MainPage.mp.getReturnedRows(szIn);
 
-                List<AreaDisplay> foo = new System.Collections.Generic.List<AreaDisplay>();
+                List<AreaDisplay> items = new System.Collections.Generic.List<AreaDisplay>();
 
                 var cell_cc = new DataTemplate(typeof(CustomCell));
 
@@ -62,10 +62,10 @@ namespace ClockInByArea
                             }
                         }
 
-                        foo.Add(ad);
+                        items.Add(ad);
                     }
 
-                    this.cbAreas.ItemsSource = foo;
+                    this.cbAreas.ItemsSource = items;
                     this.cbAreas.ItemTemplate = cell_cc;
                 }
             }
@@ -84,19 +84,19 @@ namespace ClockInByArea
             /// </summary>
             public void cbAreas_SelectionChanged(object sender, EventArgs e)
             {
-                bool foo = true; bool states = ((ToggledEventArgs)e).Value;
+                bool bNotFound = true; bool bOn = ((ToggledEventArgs)e).Value;
 
                 for (int i = 0; i < MainPage.mp.selectedWorkGroups.Count; i++)
                 {
                     if (MainPage.mp.selectedWorkGroups[i] == areaText.Text)
                     {
-                        if (!states) MainPage.mp.selectedWorkGroups.RemoveAt(i);
-                        foo = false;
+                        if (!bOn) MainPage.mp.selectedWorkGroups.RemoveAt(i);
+                        bNotFound = false;
                         break;
                     }
                 }
 
-                if (foo && states)
+                if (bNotFound && bOn)
                 {
                     MainPage.mp.selectedWorkGroups.Add(areaText.Text);
                 }
